@@ -13,7 +13,7 @@ namespace e1_pripsano
 {
     public class Plugin : IgwPlugin1
     {
-        public string PluginVersion => "1.0";
+        public string PluginVersion => PluginInfo.PluginVersion;
         public Guid PluginGID => Guid.Parse("7E3B2A91-6C4D-4F08-A5B7-1D9E0C8F2A64");
         public string PluginName => "e1_pripsano";
         public string PluginDescription => "Integrácia služby Připsáno (QR platby, párovanie úhrad)";
@@ -22,8 +22,8 @@ namespace e1_pripsano
         public System.Collections.Generic.List<PluginProvider1> GetAvailableModels(IPluginHost IHost)
         {
             return new System.Collections.Generic.List<PluginProvider1> {
-                new PluginProvider1 { PluginGIDModel = ProviderItems.PluginGIDModel, PubName = "Pripsano_Polozky", SysName = "e1_pripsano_polozky", Description = "Připsáno: stav položky na úhradu a QR platba (GET /polozky/{vs}); akcie Odoslať a Zrušiť", AvailableParams = ProviderItems.AvailableParams, AvailableActions = ProviderItems.AvailableActions },
-                new PluginProvider1 { PluginGIDModel = ProviderResults.PluginGIDModel, PubName = "Pripsano_Vysledky", SysName = "e1_pripsano_vysledky", Description = "Připsáno: zmeny výsledkov platieb od kurzora (GET /vysledky). @Meta=1 vráti iba kurzor, dalsi, ztraceno", AvailableParams = ProviderResults.AvailableParams, AvailableActions = new System.Collections.Generic.List<PluginProvider1>() },
+                new PluginProvider1 { PluginGIDModel = ProviderItems.PluginGIDModel, PubName = ProviderItems.PubName, SysName = ProviderItems.SysName, Description = ProviderItems.Description, AvailableParams = ProviderItems.AvailableParams, AvailableActions = ProviderItems.AvailableActions },
+                new PluginProvider1 { PluginGIDModel = ProviderResults.PluginGIDModel, PubName = ProviderResults.PubName, SysName = ProviderResults.SysName, Description = ProviderResults.Description, AvailableParams = ProviderResults.AvailableParams, AvailableActions = new System.Collections.Generic.List<PluginProvider1>() },
                 new PluginProvider1 { PluginGIDModel = ProviderHealth.PluginGIDModel, PubName = ProviderHealth.PubName, SysName = ProviderHealth.SysName, Description = ProviderHealth.Description, AvailableParams = ProviderHealth.AvailableParams, AvailableActions = new System.Collections.Generic.List<PluginProvider1>() }
             };
         }

@@ -21,7 +21,7 @@ namespace e1_pripsano
         /// <summary>
         /// The API key is the only parameter this provider accepts.
         /// </summary>
-        public static ParamsObject1 AvailableParams = Tools.Params(Tools.Param(ParamApiKey, enDataType.ntString));
+        public static ParamsObject1 AvailableParams = Tools.Params(Tools.Param(ParamApiKey, enDataType.String));
 
         private static DataTable NewTable()
         {

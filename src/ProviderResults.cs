@@ -50,11 +50,11 @@ namespace e1_pripsano
 			var json = PripsanoClient.Call(HttpMethod.Get, "/vysledky?od=" + cursor,
 				Tools.GetParam(request, ParamApiKey), null);
 			var zmeny = json["zmeny"] as JArray ?? new JArray();
-			int newCursor = Tools.Int(json["kurzor"]);
-			bool hasMore = Tools.Bool(json["dalsi"]);
+			int newCursor = (int)Tools.Int(json["kurzor"]);
+			bool hasMore = (bool)Tools.Bool(json["dalsi"]);
 			// A missing or JSON-null ztraceno counts as false.
 			bool lost = json["ztraceno"] != null && json["ztraceno"].Type != JTokenType.Null
-				&& Tools.Bool(json["ztraceno"]);
+				&& (bool)Tools.Bool(json["ztraceno"]);
 
 			if (meta)
 			{
