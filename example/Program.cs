@@ -41,8 +41,9 @@ try
     for (int i = 1; i < args.Length; i++)
     {
         string a = args[i];
-        if (a.StartsWith('@') && a.Contains('='))
-            request.Params.Params.Add(new EParams1 { ParName = a[..a.IndexOf('=')], ValName = a[..a.IndexOf('=')], Val = a[(a.IndexOf('=') + 1)..] });
+        int eq = a.IndexOf('=');
+        if (a.StartsWith('@') && eq > 0)
+            request.Params.Params.Add(new EParams1 { ParName = a[..eq], ValName = a[..eq], Val = a[(eq + 1)..] });
         else if (a == "--search") request.Params.Params.Add(new EParams1 { ParName = "@Search", ValName = "__whereany", Val = args[++i] });
         else if (a == "--schema") request.Params.Params.Add(new EParams1 { ParName = "__schemaonly" });
         else if (a == "--csv") csv = args[++i];

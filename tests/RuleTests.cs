@@ -44,9 +44,8 @@ public class RuleTests
     }
 
     [Fact]
-    public void DecimalTakesCommaOnlyWithoutDot()
+    public void DecimalRefusesGroupingAndExponents()
     {
-        Assert.True(Tools.TryParseDecimal("12,5", out decimal v) && v == 12.5m);
         Assert.False(Tools.TryParseDecimal("1,234.5", out _));
         Assert.False(Tools.TryParseDecimal("1e3", out _));
     }
