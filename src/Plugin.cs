@@ -19,12 +19,12 @@ namespace e1_pripsano
         public string PluginDescription => "Integrácia služby Připsáno (QR platby, párovanie úhrad)";
 
         //3 providery (1 provider = 1 dátová tabuľka = 1 model)
-        public System.Collections.Generic.List<PluginProvider1> GetAvailableModels(IPluginHost IHost)
+        public List<PluginProvider1> GetAvailableModels(IPluginHost IHost)
         {
-            return new System.Collections.Generic.List<PluginProvider1> {
+            return new List<PluginProvider1> {
                 new PluginProvider1 { PluginGIDModel = ProviderItems.PluginGIDModel, PubName = ProviderItems.PubName, SysName = ProviderItems.SysName, Description = ProviderItems.Description, AvailableParams = ProviderItems.AvailableParams, AvailableActions = ProviderItems.AvailableActions },
-                new PluginProvider1 { PluginGIDModel = ProviderResults.PluginGIDModel, PubName = ProviderResults.PubName, SysName = ProviderResults.SysName, Description = ProviderResults.Description, AvailableParams = ProviderResults.AvailableParams, AvailableActions = new System.Collections.Generic.List<PluginProvider1>() },
-                new PluginProvider1 { PluginGIDModel = ProviderHealth.PluginGIDModel, PubName = ProviderHealth.PubName, SysName = ProviderHealth.SysName, Description = ProviderHealth.Description, AvailableParams = ProviderHealth.AvailableParams, AvailableActions = new System.Collections.Generic.List<PluginProvider1>() }
+                new PluginProvider1 { PluginGIDModel = ProviderResults.PluginGIDModel, PubName = ProviderResults.PubName, SysName = ProviderResults.SysName, Description = ProviderResults.Description, AvailableParams = ProviderResults.AvailableParams, AvailableActions = new List<PluginProvider1>() },
+                new PluginProvider1 { PluginGIDModel = ProviderHealth.PluginGIDModel, PubName = ProviderHealth.PubName, SysName = ProviderHealth.SysName, Description = ProviderHealth.Description, AvailableParams = ProviderHealth.AvailableParams, AvailableActions = new List<PluginProvider1>() }
             };
         }
 
@@ -64,10 +64,10 @@ namespace e1_pripsano
 
         public void RunPluginConfiguration(IPluginHost IHost)
         {
-            System.Net.ServicePointManager.Expect100Continue = true;
+            ServicePointManager.Expect100Continue = true;
             // The |= adds TLS 1.2 to whatever protocols are already enabled, leaving them in
             // place. This setting is process-wide.
-            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             Log.PrepareTable(IHost);
         }
 
@@ -90,7 +90,7 @@ namespace e1_pripsano
             //Odoslať: skupiny podľa API kľúča, hromadne cez ProviderItems.SendBatch
             if (isSend)
             {
-                System.Collections.Generic.List<ProviderItems.ItemIn> items = new System.Collections.Generic.List<ProviderItems.ItemIn>();
+                List<ProviderItems.ItemIn> items = new List<ProviderItems.ItemIn>();
                 foreach (DataRow row in tab.Rows)
                 {
                     try
@@ -150,7 +150,7 @@ namespace e1_pripsano
         {
             PluginRequest1 r = new PluginRequest1
             {
-                Params = new ParamsObject1 { Params = new System.Collections.Generic.List<EParams1>() },
+                Params = new ParamsObject1 { Params = new List<EParams1>() },
                 SQLcmd = request.SQLcmd
             };
             // Values from the row come first. A later parameter with the same ParName is skipped,

@@ -61,7 +61,7 @@ namespace e1_pripsano
             if (s.Contains(",") && !s.Contains(".")) s = s.Replace(',', '.');
             // Only a decimal point and a leading sign are accepted. Exponents, currency symbols
             // and grouping all make this return false, and value stays 0.
-            return decimal.TryParse(s, System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign,
+            return decimal.TryParse(s, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign,
                 CultureInfo.InvariantCulture, out value);
         }
 
