@@ -95,10 +95,9 @@ namespace e1_pripsano
                 {
                     try
                     {
-                        PluginRequest1 rr = BuildRowRequest(request, tab, row);
                         // A row that fails to parse is logged and dropped, and the remaining rows
                         // are still sent.
-                        items.Add(ProviderItems.ParseItem(rr));
+                        items.Add(ProviderItems.ParseItem(BuildRowRequest(request, tab, row)));
                     }
                     catch (Exception ex)
                     {
